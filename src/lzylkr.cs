@@ -455,11 +455,14 @@ namespace Test
 
         private void Hover_Load(System.Object sender, System.EventArgs e)
         {
-            IntPtr screenDC = CreateGraphics().GetHdc();
+            System.Drawing.Graphics screen = CreateGraphics();
+            IntPtr screenDC = screen.GetHdc();
             // Index 8 is HORZRES and index 10 is VERTRES, the screen size in pixels. These set the
             // starting values before any WM_DISPLAYCHANGE arrives.
             m_nHorz = GetDeviceCaps(screenDC, 8);
             m_nVert = GetDeviceCaps(screenDC, 10);
+            screen.ReleaseHdc(screenDC);
+            screen.Dispose();
 
             // The snapshot bitmap matches the form's size, 110x110 from InitializeComponent. Move
             // copies the screen into it before each Show, and Paint draws it as the background.
@@ -704,11 +707,11 @@ namespace Test
         /// </summary>
         public static void SetParams(int nUL, int nUR, int nLL, int nLR, int nHt)
         {
-            m_URPoint.X = m_nHorz - nUL;
-            m_URPoint.Y = nUL;
+            m_URPoint.X = m_nHorz - nUR;
+            m_URPoint.Y = nUR;
 
-            m_ULPoint.X = nUR;
-            m_ULPoint.Y = nUR;
+            m_ULPoint.X = nUL;
+            m_ULPoint.Y = nUL;
 
             m_LLPoint.X = nLL;
             m_LLPoint.Y = m_nVert - nLL;
