@@ -1,0 +1,10 @@
+namespace Test
+{
+    public enum CHotSpot
+    {
+        TL,
+        TR,
+        BL,
+        BR
+    }
+}
