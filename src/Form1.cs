@@ -31,13 +31,13 @@ namespace Test
                 CMHook.SetRes(System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width, System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height);
 
                 // Each box is named as its value in the registry; the values set in
-                // InitializeComponent are the defaults.
-                Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryPath);
+                // InitializeComponent are the defaults. The key stays open, as Mono drops a key
+                // that another handle to it closes.
+                m_Key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryPath);
                 foreach (System.Windows.Forms.NumericUpDown nud in new System.Windows.Forms.NumericUpDown[] { m_nudTL, m_nudTR, m_nudBL, m_nudBR, m_nudHoverTime })
                 {
-                    nud.Value = (int)key.GetValue(nud.Name, (int)nud.Value);
+                    nud.Value = (int)m_Key.GetValue(nud.Name, (int)nud.Value);
                 }
-                key.Close();
 
                 ApplySettings();
                 CMHook.Start();
@@ -62,6 +62,11 @@ namespace Test
                     if (components != null)
                     {
                         components.Dispose();
+                    }
+
+                    if (m_Key != null)
+                    {
+                        m_Key.Close();
                     }
                 }
                 finally
@@ -223,9 +228,8 @@ namespace Test
 
             ApplySettings();
 
-            Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryPath);
-            key.SetValue(nud.Name, (int)nud.Value);
-            key.Close();
+            m_Key.SetValue(nud.Name, (int)nud.Value);
+            m_Key.Flush();
 
             if (nud.Tag != null)
             {
@@ -317,6 +321,7 @@ namespace Test
         private const string RegistryPath = "Software\\LazyLocker";
 
         private bool m_bSilent;
+        private Microsoft.Win32.RegistryKey m_Key;
         private Hover m_Hover;
 
         private System.Windows.Forms.Label m_lblHoverTime;
