@@ -18,13 +18,15 @@ typedef struct { int left, top, right, bottom; } RECT;
 
 /* The low-level mouse hook. As on Windows, the procedure runs on the thread that set the hook,
    from its message loop: a watching thread polls the pointer and, for each move, has a Control
-   made on the hooking thread BeginInvoke deliver(). */
+   made on the hooking thread BeginInvoke deliver(). The same thread watches the screen's size,
+   which Windows announces to every open window with WM_DISPLAYCHANGE (displaychange()). */
 static struct {
     HOOKPROC proc;
     pthread_t thread;
-    volatile int stop, x, y;
-    uint32_t control, deliver;
-    MonoMethod *beginInvoke;
+    volatile int stop, x, y, width, height;
+    uint32_t control, deliver, displaychange;
+    MonoMethod *beginInvoke, *dispose, *openForms, *count, *item, *handle, *sendMessage;
+    MonoDomain *domain;
 } hook;
 
 static Display *display(void)
@@ -42,24 +44,52 @@ static void deliver(void)
         hook.proc(0, 0x0200, &info);
 }
 
+static void displaychange(void)
+{
+    MonoObject *forms = mono_runtime_invoke(hook.openForms, NULL, NULL, NULL);
+    int i, n = *(int *)mono_object_unbox(mono_runtime_invoke(hook.count, forms, NULL, NULL));
+    int msg = 0x7E;
+    void *wParam = NULL, *lParam = (void *)(long)(hook.width | hook.height << 16);
+    for (i = 0; i < n; i++) {
+        void *index[1] = { &i };
+        MonoObject *form = mono_runtime_invoke(hook.item, forms, index, NULL);
+        void *args[4] = { mono_object_unbox(mono_runtime_invoke(hook.handle, form, NULL, NULL)), &msg, &wParam, &lParam };
+        mono_runtime_invoke(hook.sendMessage, NULL, args, NULL);
+    }
+}
+
+static void post(uint32_t callback)
+{
+    MonoObject *exc = NULL;
+    void *args[1] = { mono_gchandle_get_target(callback) };
+    mono_runtime_invoke(hook.beginInvoke, mono_gchandle_get_target(hook.control), args, &exc);
+}
+
 static void *watch(void *arg)
 {
-    MonoThread *self = mono_thread_attach(mono_get_root_domain());
+    MonoThread *self = mono_thread_attach(hook.domain);
     Display *d = XOpenDisplay(NULL);
     Window root = DefaultRootWindow(d), child;
+    XWindowAttributes a;
     int x, y, wx, wy;
     unsigned mask;
     XQueryPointer(d, root, &root, &child, &x, &y, &wx, &wy, &mask);
+    XGetWindowAttributes(d, root, &a);
     hook.x = x;
     hook.y = y;
+    hook.width = a.width;
+    hook.height = a.height;
     while (!hook.stop) {
         usleep(50000);
         if (XQueryPointer(d, root, &root, &child, &x, &y, &wx, &wy, &mask) && (x != hook.x || y != hook.y)) {
-            MonoObject *exc = NULL;
-            void *args[1] = { mono_gchandle_get_target(hook.deliver) };
             hook.x = x;
             hook.y = y;
-            mono_runtime_invoke(hook.beginInvoke, mono_gchandle_get_target(hook.control), args, &exc);
+            post(hook.deliver);
+        }
+        if (XGetWindowAttributes(d, root, &a) && (a.width != hook.width || a.height != hook.height)) {
+            hook.width = a.width;
+            hook.height = a.height;
+            post(hook.displaychange);
         }
     }
     XCloseDisplay(d);
@@ -67,21 +97,33 @@ static void *watch(void *arg)
     return NULL;
 }
 
-void *SetWindowsHookEx(int idHook, HOOKPROC proc, void *hMod, unsigned threadId)
+/* A MethodInvoker delegate that calls a function of this file. */
+static uint32_t invoker(MonoImage *forms, void (*fn)(void))
 {
-    MonoDomain *domain = mono_domain_get();
-    MonoImage *forms = mono_assembly_get_image(mono_assembly_load_with_partial_name("System.Windows.Forms", NULL));
-    MonoClass *control = mono_class_from_name(forms, "System.Windows.Forms", "Control");
     MonoClass *marshal = mono_class_from_name(mono_get_corlib(), "System.Runtime.InteropServices", "Marshal");
     MonoClass *invoker = mono_class_from_name(forms, "System.Windows.Forms", "MethodInvoker");
-    MonoObject *c = mono_object_new(domain, control);
-    void *fn = deliver;
-    void *args[2] = { &fn, mono_type_get_object(domain, mono_class_get_type(invoker)) };
+    void *args[2] = { &fn, mono_type_get_object(mono_domain_get(), mono_class_get_type(invoker)) };
+    return mono_gchandle_new(mono_runtime_invoke(mono_class_get_method_from_name(marshal, "GetDelegateForFunctionPointer", 2), NULL, args, NULL), 0);
+}
+
+void *SetWindowsHookEx(int idHook, HOOKPROC proc, void *hMod, unsigned threadId)
+{
+    MonoImage *forms = mono_assembly_get_image(mono_assembly_load_with_partial_name("System.Windows.Forms", NULL));
+    MonoClass *control = mono_class_from_name(forms, "System.Windows.Forms", "Control");
+    MonoClass *collection = mono_class_from_name(forms, "System.Windows.Forms", "FormCollection");
+    MonoObject *c = mono_object_new(hook.domain = mono_domain_get(), control);
     mono_runtime_object_init(c);
-    mono_runtime_invoke(mono_class_get_method_from_name(control, "get_Handle", 0), c, NULL, NULL);
+    hook.handle = mono_class_get_method_from_name(control, "get_Handle", 0);
+    mono_runtime_invoke(hook.handle, c, NULL, NULL);
     hook.control = mono_gchandle_new(c, 0);
-    hook.deliver = mono_gchandle_new(mono_runtime_invoke(mono_class_get_method_from_name(marshal, "GetDelegateForFunctionPointer", 2), NULL, args, NULL), 0);
+    hook.deliver = invoker(forms, deliver);
+    hook.displaychange = invoker(forms, displaychange);
     hook.beginInvoke = mono_class_get_method_from_name(control, "BeginInvoke", 1);
+    hook.dispose = mono_class_get_method_from_name(mono_class_get_parent(control), "Dispose", 0);
+    hook.openForms = mono_class_get_method_from_name(mono_class_from_name(forms, "System.Windows.Forms", "Application"), "get_OpenForms", 0);
+    hook.count = mono_class_get_method_from_name(mono_class_get_parent(collection), "get_Count", 0);
+    hook.item = mono_class_get_method_from_name(collection, "get_Item", 1);
+    hook.sendMessage = mono_class_get_method_from_name(mono_class_from_name(forms, "System.Windows.Forms", "XplatUI"), "SendMessage", 4);
     hook.proc = proc;
     hook.stop = 0;
     pthread_create(&hook.thread, NULL, watch, NULL);
@@ -93,8 +135,10 @@ int UnhookWindowsHookEx(void *hhk)
     hook.stop = 1;
     pthread_join(hook.thread, NULL);
     hook.proc = NULL;
+    mono_runtime_invoke(hook.dispose, mono_gchandle_get_target(hook.control), NULL, NULL);
     mono_gchandle_free(hook.control);
     mono_gchandle_free(hook.deliver);
+    mono_gchandle_free(hook.displaychange);
     return 1;
 }
 
@@ -113,12 +157,9 @@ int LockWorkStation(void)
 
 int GetDeviceCaps(void *hdc, int nIndex)
 {
-    Display *d = display();
-    if (nIndex == 8)
-        return DisplayWidth(d, DefaultScreen(d));
-    if (nIndex == 10)
-        return DisplayHeight(d, DefaultScreen(d));
-    return 0;
+    XWindowAttributes a;
+    XGetWindowAttributes(display(), DefaultRootWindow(display()), &a);
+    return nIndex == 8 ? a.width : nIndex == 10 ? a.height : 0;
 }
 
 void *GetModuleHandle(const char *name)
