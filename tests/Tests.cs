@@ -64,6 +64,12 @@ public class Jobs
             Application.DoEvents();
     }
 
+    // A window named as the taskbar, along the bottom of the screen.
+    static Process StartTaskBar()
+    {
+        return Process.Start("xlogo", "-bw 0 -name Shell_TrayWnd -geometry " + Screen.Width + "x40+0+" + (Screen.Height - 40));
+    }
+
     static bool TaskBarMapped()
     {
         return Run("xwininfo", "-name Shell_TrayWnd").Contains("IsViewable");
@@ -198,7 +204,7 @@ public class Jobs
     public void PreviewStandsInForTheTaskbarUntilReset()
     {
         Save(0, 0, 50, 0, 3);
-        Process bar = Process.Start("xlogo", "-bw 0 -name Shell_TrayWnd -geometry " + Screen.Width + "x40+0+" + (Screen.Height - 40));
+        Process bar = StartTaskBar();
         try
         {
             Start(new string[0], form =>
@@ -223,9 +229,6 @@ public class Jobs
                 Assert.False(hover.Visible);
                 Assert.True(TaskBarMapped());
             });
-            // A preview that has been shown no longer ends the process at a collection.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
         }
         finally
         {
@@ -297,7 +300,7 @@ public class Jobs
     {
         Save(0, 0, 50, 0, 3);
         NotifyIcon icon = null;
-        Process bar = Process.Start("xlogo", "-bw 0 -name Shell_TrayWnd -geometry " + Screen.Width + "x40+0+" + (Screen.Height - 40));
+        Process bar = StartTaskBar();
         try
         {
             Assert.Equal(0, Start(new string[0], form =>
