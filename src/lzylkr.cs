@@ -127,7 +127,8 @@ namespace Test
             // The taskbar area is captured on load, while the real taskbar is still visible. Paint
             // then redraws that image in its place.
             m_ScreenClip = new System.Drawing.Bitmap(this.Width, this.Height);
-            System.Drawing.Graphics.FromImage(m_ScreenClip).CopyFromScreen(m_rPosition.X, m_rPosition.Y, 0, 0, this.Size);
+            using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(m_ScreenClip))
+                g.CopyFromScreen(m_rPosition.X, m_rPosition.Y, 0, 0, this.Size);
         }
 
         private void TaskBar_VisibleChanged(System.Object sender, System.EventArgs e)
@@ -315,7 +316,8 @@ namespace Test
             // The copy happens while the form is hidden, so the bitmap holds what lies under the
             // corner rather than the overlay itself. For the same reason, Hide runs at the start
             // of Move.
-            System.Drawing.Graphics.FromImage(m_ScreenClip).CopyFromScreen(pt.X, pt.Y, 0, 0, this.Size);
+            using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(m_ScreenClip))
+                g.CopyFromScreen(pt.X, pt.Y, 0, 0, this.Size);
 
             IntPtr hTray = FindWindow("Shell_TrayWnd", IntPtr.Zero);
             m_hTaskBar = hTray;
@@ -541,6 +543,9 @@ namespace Test
                         g.DrawLine(W, ClientSize.Width - m_nActivePoint, ClientSize.Height + cx - m_nActivePoint, ClientSize.Width, ClientSize.Height + cx - m_nActivePoint);
                 }
             }
+
+            W.Dispose();
+            H.Dispose();
         }
 
         protected override void OnPaintBackground(PaintEventArgs e)
