@@ -185,7 +185,7 @@ namespace Test
             public int Bottom; // y position of lower-right corner
         }
 
-        private CHotSpot m_AcviveBox;
+        private CHotSpot m_ActiveBox;
         private int m_nActivePoint;
 
         private System.Drawing.Bitmap m_ScreenClip;
@@ -272,7 +272,7 @@ namespace Test
         public void DrawHotSpot(int nPt, CHotSpot hs)
         {
             m_nActivePoint = nPt;
-            m_AcviveBox = hs;
+            m_ActiveBox = hs;
             
             Invalidate();
         }
@@ -489,7 +489,7 @@ namespace Test
 
             if (spacing > 0)
             {
-                if (m_AcviveBox == CHotSpot.TR)
+                if (m_ActiveBox == CHotSpot.TR)
                 {
                     g.FillRectangle(H, ClientSize.Width - m_nActivePoint, 0, size, size);
 
@@ -503,7 +503,7 @@ namespace Test
                     for (int cy = spacing, n = grid; n > 0; cy = spacing + cy, n--)
                         g.DrawLine(W, ClientSize.Width - m_nActivePoint, cy, ClientSize.Width, cy);
                 }
-                else if (m_AcviveBox == CHotSpot.TL)
+                else if (m_ActiveBox == CHotSpot.TL)
                 {
                     g.FillRectangle(H, 0, 0, size, size);
 
@@ -518,7 +518,7 @@ namespace Test
 
                 // This is a separate if, not an else-if, after the top-corner chain. Only one
                 // corner value matches, so at most one square is drawn.
-                if (m_AcviveBox == CHotSpot.BL)
+                if (m_ActiveBox == CHotSpot.BL)
                 {
                     g.FillRectangle(H, 0, ClientSize.Height - m_nActivePoint, size, size);
 
@@ -530,7 +530,7 @@ namespace Test
                     for (int cx = spacing, n = grid; n > 0; cx = spacing + cx, n--)
                         g.DrawLine(W, 0, ClientSize.Height + cx - m_nActivePoint, m_nActivePoint, ClientSize.Height + cx - m_nActivePoint);
                 }
-                else if (m_AcviveBox == CHotSpot.BR)
+                else if (m_ActiveBox == CHotSpot.BR)
                 {
                     g.FillRectangle(H, ClientSize.Width - m_nActivePoint, ClientSize.Height - m_nActivePoint, size, size);
 
