@@ -13,7 +13,7 @@ namespace Test
             //
             // Required for Windows Form Designer support
             //
-            bool disposing = false;
+            bool constructed = false;
 
             try
             {
@@ -42,20 +42,20 @@ namespace Test
                 ApplySettings();
                 CMHook.Start();
 
-                disposing = true;
+                constructed = true;
             }
             finally
             {
-                if (!disposing)
+                if (!constructed)
                 {
                     base.Dispose(true);
                 }
             }
         }
 
-        protected override void Dispose(System.Boolean A_0)
+        protected override void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {

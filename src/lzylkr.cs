@@ -54,7 +54,7 @@ namespace Test
             //
             // Required for Windows Form Designer support
             //
-            bool disposing = false;
+            bool constructed = false;
             
             // The flag becomes true only after setup finishes. If InitializeComponent or the
             // assignment throws, the finally block disposes the half-built form.
@@ -64,20 +64,20 @@ namespace Test
                 
                 m_rPosition = rPosition;
                 
-                disposing = true;
+                constructed = true;
             }
             finally
             {
-                if (!disposing)
+                if (!constructed)
                 {
                     base.Dispose(true);
                 }
             }
         }
 
-        protected override void Dispose(System.Boolean A_0)
+        protected override void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
@@ -200,7 +200,7 @@ namespace Test
             //
             // Required for Windows Form Designer support
             //
-            bool disposing = false;
+            bool constructed = false;
             
             try
             {
@@ -211,20 +211,20 @@ namespace Test
                 
                 m_wndTaskBar = null;
                 
-                disposing = true;
+                constructed = true;
             }
             finally
             {
-                if (!disposing)
+                if (!constructed)
                 {
                     base.Dispose(true);
                 }
             }
         }
 
-        protected override void Dispose(System.Boolean A_0)
+        protected override void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
