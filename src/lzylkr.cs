@@ -319,30 +319,29 @@ namespace Test
             using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(m_ScreenClip))
                 g.CopyFromScreen(pt.X, pt.Y, 0, 0, this.Size);
 
-            IntPtr hTray = FindWindow("Shell_TrayWnd", IntPtr.Zero);
-            m_hTaskBar = hTray;
+            m_hTaskBar = FindWindow("Shell_TrayWnd", IntPtr.Zero);
 
             if (m_hTaskBar != System.IntPtr.Zero && IsWindowVisible(m_hTaskBar))
             {
                 RECT lpRect = new RECT();
                 GetWindowRect(m_hTaskBar, lpRect);
 
-                int l1 = this.Location.X;
-                int l2 = Width + Location.X;
-                int l3 = Location.Y;
-                int l4 = Height + Location.Y;
-                int l5 = lpRect.Left;
-                int l6 = lpRect.Right;
-                int l7 = lpRect.Top;
-                int l8 = lpRect.Bottom;
+                int nLeft = this.Location.X;
+                int nRight = Width + Location.X;
+                int nTop = Location.Y;
+                int nBottom = Height + Location.Y;
+                int nBarLeft = lpRect.Left;
+                int nBarRight = lpRect.Right;
+                int nBarTop = lpRect.Top;
+                int nBarBottom = lpRect.Bottom;
 
                 bool bOverlap = false;
 
                 // Overlap test on inclusive edges: either horizontal edge of the overlay lies
                 // within the taskbar's span, and either vertical edge does too.
-                if ((l1 >= l5 && l1 <= l6) || (l2 >= l5 && l2 <= l6))
+                if ((nLeft >= nBarLeft && nLeft <= nBarRight) || (nRight >= nBarLeft && nRight <= nBarRight))
                 {
-                    if ((l3 >= l7 && l3 <= l8) || (l4 >= l7 && l4 <= l8))
+                    if ((nTop >= nBarTop && nTop <= nBarBottom) || (nBottom >= nBarTop && nBottom <= nBarBottom))
                     {
                         bOverlap = true;
                     }
@@ -351,9 +350,9 @@ namespace Test
                 // This is the reverse test. It catches a taskbar edge lying inside the overlay,
                 // for example when the taskbar is narrower than the overlay on one axis, which the
                 // first test misses.
-                if (!bOverlap && ((l5 >= l1 && l5 <= l2) || (l6 >= l1 && l6 <= l2)))
+                if (!bOverlap && ((nBarLeft >= nLeft && nBarLeft <= nRight) || (nBarRight >= nLeft && nBarRight <= nRight)))
                 {
-                    if ((l7 >= l3 && l7 <= l4) || (l8 >= l3 && l8 <= l4))
+                    if ((nBarTop >= nTop && nBarTop <= nBottom) || (nBarBottom >= nTop && nBarBottom <= nBottom))
                     {
                         bOverlap = true;
                     }
@@ -361,15 +360,12 @@ namespace Test
 
                 if (bOverlap)
                 {
-                    TaskBar wndBar = new TaskBar(new System.Drawing.Rectangle(l5, l7, l6 - l5, l8 - l7));
-                    m_wndTaskBar = wndBar;
+                    m_wndTaskBar = new TaskBar(new System.Drawing.Rectangle(nBarLeft, nBarTop, nBarRight - nBarLeft, nBarBottom - nBarTop));
                     m_wndTaskBar.Show();
                     m_wndTaskBar.BringToFront();
 
                     // Hide start button
-                    IntPtr hStart = FindWindowEx(m_hTaskBar, IntPtr.Zero, "Button", "Start");
-
-                    m_hStartBtn = hStart;
+                    m_hStartBtn = FindWindowEx(m_hTaskBar, IntPtr.Zero, "Button", "Start");
 
                     // If the start button is not a child of the tray window, it is searched for
                     // among the desktop's top-level windows. It is hidden only when visible, so
@@ -377,9 +373,7 @@ namespace Test
                     if (m_hStartBtn == System.IntPtr.Zero)
                     {
                         IntPtr hDesktop = GetDesktopWindow();
-                        IntPtr hStart2 = FindWindowEx(hDesktop, IntPtr.Zero, "Button", "Start");
-
-                        m_hStartBtn = hStart2;
+                        m_hStartBtn = FindWindowEx(hDesktop, IntPtr.Zero, "Button", "Start");
 
                         if (m_hStartBtn != System.IntPtr.Zero)
                         {
