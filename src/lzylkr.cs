@@ -9,7 +9,7 @@ using System.Threading;
 class Module
 {
     [STAThread]
-    internal static int Main(System.String[] args)
+    internal static int Main(string[] args)
     {
         // A named system semaphore with one slot limits the program to a single instance across
         // processes. A second launch waits only 1 ms before it gives up and reports.
